@@ -26,7 +26,7 @@ public class TestsSetupGql : TestsSetupBase
     private const string data = "data";
     private const string customData = "customData";
     
-    public TestsSetupGql(HbmProviderType providerType = HbmProviderType.MsSql)
+    public TestsSetupGql(HbmProviderType providerType = HbmProviderType.SQLServer)
         : base(providerType)
     {
     }
