@@ -103,7 +103,6 @@ namespace Briraria.Delo.Platform.Storage.Services
 {
     public class ApplicationInfo
     {
-        public string Name { get; set; }
     }
 }
 

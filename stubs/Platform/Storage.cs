@@ -30,7 +30,6 @@ namespace Briraria.Platform.Storage
 {
     public class ExtensionDbContextInfo
     {
-        public string Name { get; set; }
     }
 
     public interface IFileStoreCloner
