@@ -118,8 +118,8 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
             }
 
             /// <summary>
-            /// The first request for a key loads synchronously. Later requests return the cached
-            /// result even when it has expired.
+            /// The first request for a key loads synchronously, and so does a later one while nothing
+            /// is loaded. Otherwise requests return the cached result even when it has expired.
             /// </summary>
             public static T Get<T>(string instanceID, Func<object> refreshFunc)
             {
@@ -132,6 +132,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                 {
                     lock (item)
                     {
+                        item.Refresh();
                         return (T)item.Result;
                     }
                 }

@@ -527,9 +527,9 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                     var sqlCommands = File.ReadAllLines($"Data/{Path}/adddata.sql");
                     foreach (var cmdText in sqlCommands)
                     {
-                        if (!string.IsNullOrEmpty(cmdText))
+                        if (!string.IsNullOrWhiteSpace(cmdText))
                         {
-                            var cmd = connection.CreateCommand();
+                            using var cmd = connection.CreateCommand();
                             // The timeout is in seconds. Seed scripts can exceed the provider
                             // default.
                             cmd.CommandTimeout = 240;
@@ -542,7 +542,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                 {
                     string sql;
                     var connection = dataContext.Database.GetDbConnection();
-                    var cmd = connection.CreateCommand();
+                    using var cmd = connection.CreateCommand();
                     if (connection.State != ConnectionState.Open)
                     {
                         connection.Open();
@@ -575,9 +575,9 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                     var sqlCommands = File.ReadAllLines($"Data/{Path}/{sql}.sql");
                     foreach (var cmdText in sqlCommands)
                     {
-                        if (!string.IsNullOrEmpty(cmdText))
+                        if (!string.IsNullOrWhiteSpace(cmdText))
                         {
-                            var cmd = connection.CreateCommand();
+                            using var cmd = connection.CreateCommand();
                             cmd.CommandTimeout = 240;
                             cmd.CommandText = cmdText;
                             cmd.ExecuteNonQuery();
@@ -598,7 +598,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                     // Each extra script is one batch, executed outside any transaction, so its
                     // data persists for all tests in the fixture.
                     var sqlCommands = File.ReadAllText($"Data/{Path}/{sql}.sql");
-                    var cmd = connection.CreateCommand();
+                    using var cmd = connection.CreateCommand();
                     cmd.CommandTimeout = 240;
                     cmd.CommandText = sqlCommands;
                     cmd.ExecuteNonQuery();

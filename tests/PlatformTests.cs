@@ -5,11 +5,13 @@ using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Briraria.Delo.Abstractions.Cfg;
+using Briraria.Platform.AppSettings;
 using Briraria.Delo.Platform.Storage.Tests.Base.Extensions;
 using Briraria.Delo.Platform.Storage.Tests.Base.TestApp;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Moq;
 using NUnit.Framework;
 
 namespace Briraria.Delo.Platform.Storage.Tests.Base.Tests;
@@ -49,7 +51,17 @@ public class PlatformTests : PostgresSetup
         Assert.That(settings.Get<SampleSettings>("Branch").Title, Is.EqualTo("Branch office"));
         Assert.That(settings.List<SampleSettings>().ToDictionary(p => p.Key, p => p.Value.Title),
             Is.EquivalentTo(new Dictionary<string, string> { ["Main"] = "Main office", ["Branch"] = "Branch office" }));
+
+        var failingOnce = new Mock<IAppSettingsService>();
+        failingOnce.SetupSequence(s => s.GetAsync<RetriedSettings>("Main"))
+            .Throws<TimeoutException>()
+            .ReturnsAsync(new RetriedSettings { Title = "Loaded" });
+        var retried = new AppSettingsServiceMock(new ServiceCollection().AddSingleton(failingOnce.Object).BuildServiceProvider());
+        Assert.Throws<TimeoutException>(() => retried.Get<RetriedSettings>("Main"));
+        Assert.That(retried.Get<RetriedSettings>("Main")?.Title, Is.EqualTo("Loaded"));
     }
+
+    public class RetriedSettings : SampleSettings { }
 
     [Test]
     public void CustomModuleIsLoadedFromModulePath()
