@@ -12,6 +12,12 @@ if ! pg_lsclusters -h | grep -q '^15 main'; then
     pg_createcluster 15 main
 fi
 if ! pg_lsclusters -h | grep -q '^15 main .* online'; then
+    # A server stopped without shutdown leaves its socket lock; postgres refuses to start while the
+    # PID in it is alive, which happens when a fresh machine has handed that PID to another process.
+    lock=/var/run/postgresql/.s.PGSQL.5432.lock
+    if [ -f "$lock" ] && [ "$(ps -o comm= -p "$(head -n 1 "$lock")")" != postgres ]; then
+        rm -f "$lock" /var/run/postgresql/.s.PGSQL.5432
+    fi
     pg_ctlcluster 15 main start
 fi
 
