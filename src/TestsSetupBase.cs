@@ -325,14 +325,14 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
               .GetSection("Briraria:ExtensionDbContexts")
               .Get<Dictionary<string, ExtensionDbContextInfo>>();
 
-            var externalTypeTofenTypesStrings = configuration.GetSection("Briraria:ExternalTypeMappings")
+            var externalTypeMappings = configuration.GetSection("Briraria:ExternalTypeMappings")
                 .Get<List<string>>();
 
             var (assemblyOptions, assemblyContexts, hashContext) =
               CodeGenerationHelper.GenerateStorage(
                 extensionDbContextInfo, rootDirectory,
                     dynamicAssemblyPath, dynamicAssembliesPath, true,
-                    loggerFactory, externalTypeTofenTypesStrings);
+                    loggerFactory, externalTypeMappings);
 
             var localizationMetadataConfig = configuration.GetSection("Briraria:Localization");
 
@@ -429,7 +429,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
               Briraria.Delo.GraphQL.Module.Helpers.CodeGenerationHelper.GenerateGraphQL(
                 extensionDbContextInfo, rootDirectory,
                 dynamicAssemblyPath, dynamicAssembliesPath, true,
-                loggerFactory, externalTypeTofenTypesStrings);
+                loggerFactory, externalTypeMappings);
 
             // Single throws if the generated GraphQL assembly is not loaded or is loaded more than
             // once.

@@ -80,10 +80,10 @@ public class TestsSetupGql : TestsSetupBase
 
         // The list named by upper is turned back into JSON text and parsed again, so each element
         // becomes a plain dictionary that can be indexed by position.
-        var test = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(dictionary[data].FirstOrDefault().Value[upper].ToString());
+        var elements = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(dictionary[data].FirstOrDefault().Value[upper].ToString());
         // Json.NET yields long for integers and double for fractions, so T must be that runtime
         // type, or the unboxing cast fails.
-        return (T)test[index][message];
+        return (T)elements[index][message];
     }
 
     public List<T?> GetInnerMessageList<T>(ExecutionResult result, int startIndex, int endIndex, string upper, string message)

@@ -21,17 +21,17 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base.TestApp
         public void ConfigureServices(IServiceCollection services)
         {
 
-            var aeroLibMasterGqlModule = typeof(GqlController).Assembly;
-            var paymentsEventsModule = typeof(DeloAppSettingsController).Assembly;
-            var excIntegrationModule = typeof(UserSettingsController).Assembly;
-            var vedomostsModule = typeof(ExtProtController).Assembly;
+            var gqlModule = typeof(GqlController).Assembly;
+            var deloAppSettingsModule = typeof(DeloAppSettingsController).Assembly;
+            var userSettingsModule = typeof(UserSettingsController).Assembly;
+            var extProtModule = typeof(ExtProtController).Assembly;
 
             //ASP.NET Core 3.0 specific code
             services.AddControllers()
-                .AddApplicationPart(aeroLibMasterGqlModule)
-                .AddApplicationPart(paymentsEventsModule)
-                .AddApplicationPart(excIntegrationModule)
-                .AddApplicationPart(vedomostsModule);
+                .AddApplicationPart(gqlModule)
+                .AddApplicationPart(deloAppSettingsModule)
+                .AddApplicationPart(userSettingsModule)
+                .AddApplicationPart(extProtModule);
 
             //Filter Max size of body request
             services.Configure<IISServerOptions>(options =>
