@@ -138,7 +138,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
             // user-started transaction under a retrying strategy unless it is wrapped this way. On
             // a retry the entire delegate, including func, runs again from the start.
             await db.Database.CreateExecutionStrategy().ExecuteAsync(
-                new Func<Task>(async () =>
+                async () =>
                 {
                     if (useTransactionWithRollback)
                     {
@@ -162,7 +162,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                         // later tests in the run.
                         await func(localServiceProvider, db);
                     }
-                }));
+                });
         }
 
         /// <summary>
@@ -540,7 +540,6 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                 }
                 else
                 {
-                    string sql;
                     var connection = dataContext.Database.GetDbConnection();
                     using var cmd = connection.CreateCommand();
                     if (connection.State != ConnectionState.Open)
@@ -550,8 +549,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
 
                     cmd.CommandTimeout = 240;
                     // On the other providers the whole file is sent as one batch.
-                    sql = File.ReadAllText($"Data/{Path}/adddata.sql");
-                    cmd.CommandText = sql;
+                    cmd.CommandText = File.ReadAllText($"Data/{Path}/adddata.sql");
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -597,10 +595,9 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
                 {
                     // Each extra script is one batch, executed outside any transaction, so its
                     // data persists for all tests in the fixture.
-                    var sqlCommands = File.ReadAllText($"Data/{Path}/{sql}.sql");
                     using var cmd = connection.CreateCommand();
                     cmd.CommandTimeout = 240;
-                    cmd.CommandText = sqlCommands;
+                    cmd.CommandText = File.ReadAllText($"Data/{Path}/{sql}.sql");
                     cmd.ExecuteNonQuery();
                 }
             }

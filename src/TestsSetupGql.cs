@@ -36,15 +36,13 @@ public class TestsSetupGql : TestsSetupBase
         var serializer = ServiceProvider.GetRequiredService<IGraphQLTextSerializer>();
         var stream = serializer.Serialize(result);
         var dictionary = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, object?>>>(stream);
-        var messageText = dictionary[data].FirstOrDefault().Value.ToString();
-        return messageText;
+        return dictionary[data].FirstOrDefault().Value.ToString();
     }
 
     public string? GetResultStringFromResult(ExecutionResult result)
     {
         var serializer = ServiceProvider.GetRequiredService<IGraphQLTextSerializer>();
-        var stream = serializer.Serialize(result);
-        return stream;
+        return serializer.Serialize(result);
     }
 
     public T? GetInnerMessage<T>(ExecutionResult result, string upper, string message)
@@ -102,15 +100,13 @@ public class TestsSetupGql : TestsSetupBase
     public JObject[]? GetJObject(ExecutionResult result, string upper)
     {
         var messageText = GetMessageString(result, upper);
-        var test = JsonConvert.DeserializeObject<JObject[]>(messageText);
-        return test;
+        return JsonConvert.DeserializeObject<JObject[]>(messageText);
     }
 
     public JObject[] GetJObject(ExecutionResult result)
     {
         var resultText = GetResultString(result);
-        var test = JsonConvert.DeserializeObject<JObject[]>(resultText);
-        return test;
+        return JsonConvert.DeserializeObject<JObject[]>(resultText);
     }
 
     public T? GetMessage<T>(ExecutionResult result, string message)
@@ -194,7 +190,7 @@ public class TestsSetupGql : TestsSetupBase
 
     public static T? GetMessage<T>(JObject data, string code)
     {
-        return (T)data[code].Value<T>();
+        return data[code].Value<T>();
     }
 
     /// <summary>
@@ -521,7 +517,7 @@ public class TestsSetupGql : TestsSetupBase
             (Dictionary<string, object?> dict, IDataContext db) =>
             {
                 func((bool)dict[TestsSetupGql.success], (string)dict[TestsSetupGql.message], (string)dict[TestsSetupGql.messageCode],
-                    (string?)dict[TestsSetupGql.data]?.ToString(),
+                    dict[TestsSetupGql.data]?.ToString(),
                     db);
             }, useTransactionWithRollback);
     }
