@@ -107,7 +107,7 @@ namespace Briraria.Delo.Platform.Storage.Tests.Base
             var claims = new List<Claim>()
       {
         new(
-          "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier",
+          ClaimTypes.NameIdentifier,
           userId.ToString())
       };
             if (islSid.HasValue)
